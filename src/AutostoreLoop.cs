@@ -204,7 +204,7 @@ namespace ValheimAutostore
                 // to the chest's data.
                 if (owned && DepositRoutine.SafeLoad(container))
                 {
-                    ReferenceSlots.Remember(container, withId: false);
+                    ReferenceSlots.Remember(container, clearBeyond: false);
                 }
 
                 if (!KnownContainers.IsKnown(container))

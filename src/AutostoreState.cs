@@ -162,7 +162,7 @@ namespace ValheimAutostore
                 // stays stored.
                 zdo.Set(ZdoSlotsKey, count);
 
-                ReferenceSlots.Remember(container, withId: false);
+                ReferenceSlots.Remember(container, clearBeyond: false);
             }
             return true;
         }
