@@ -136,7 +136,7 @@ namespace BepInEx.Configuration
             {
                 return (ConfigEntry<T>)bound;
             }
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
             _entries[(section, key)] = entry;
             if (_orphans.Remove((section, key), out string saved))
             {
@@ -219,19 +219,14 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, string section, string key, object defaultValue,
-            ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, object defaultValue, ConfigDescription description)
         {
             ConfigFile = file;
-            Section = section;
-            Key = key;
             DefaultValue = defaultValue;
             Description = description;
         }
 
         public ConfigFile ConfigFile { get; }
-        public string Section { get; }
-        public string Key { get; }
         public object DefaultValue { get; }
         public ConfigDescription Description { get; }
         public abstract Type SettingType { get; }
@@ -276,8 +271,8 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, defaultValue, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
+            : base(file, defaultValue, description)
         {
             _value = Clamp(defaultValue);
         }

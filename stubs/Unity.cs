@@ -226,11 +226,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
@@ -313,11 +309,6 @@ namespace UnityEngine
             this.y = y;
             this.z = z;
         }
-
-        public override string ToString()
-        {
-            return FormattableString.Invariant($"({x:0.##}, {y:0.##}, {z:0.##})");
-        }
     }
 
     public static class Mathf
@@ -368,10 +359,6 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Tab = 9,
-        Return = 13,
-        Escape = 27,
-        Space = 32,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift = 303,
