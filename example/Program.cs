@@ -275,8 +275,8 @@ namespace AutoStoreExample
         }
 
         /// <summary>
-        /// give ITEM COUNT [X Y]: new stacks of the item into the bag, at the slot given or in the
-        /// first free ones below the hotbar.
+        /// give ITEM COUNT [X Y]: new stacks of the item into the bag, the first at the slot given, the
+        /// others in the first free ones below the hotbar.
         /// </summary>
         private static void Give(string[] words)
         {
@@ -286,7 +286,7 @@ namespace AutoStoreExample
             {
                 ItemDrop.ItemData item = prefab.Clone();
                 item.m_stack = Math.Min(left, prefab.m_shared.m_maxStackSize);
-                item.m_gridPos = words.Length > 4 ? new Vector2i(Int(words[3]), Int(words[4])) : FreeSlot(bag);
+                item.m_gridPos = words.Length > 4 && left == Int(words[2]) ? new Vector2i(Int(words[3]), Int(words[4])) : FreeSlot(bag);
                 bag.AddItem(item);
             }
         }
