@@ -127,8 +127,8 @@ namespace ValheimAutostore
             cloneRect.sizeDelta = new Vector2(width, modelRect.sizeDelta.y);
 
             // Shifts the narrower clone so its left edge lines up with the model's. With pivot x
-            // 0.5, width 100 and clone width 62, the shift is 0.5 * 38 = 19.
-            float spilledLeft = (1f - modelRect.pivot.x) * (modelRect.sizeDelta.x - width);
+            // 0.5, width 100 and clone width 62, the shift is -0.5 * 38 = -19.
+            float spilledLeft = -modelRect.pivot.x * (modelRect.sizeDelta.x - width);
             cloneRect.anchoredPosition = modelRect.anchoredPosition
                 + new Vector2(spilledLeft, -modelRect.sizeDelta.y * GapFactor);
         }

@@ -49,10 +49,10 @@ namespace AutoStore.Tests
             string output = new Host().Run("chest c1 0 0 1", "open c1", "print buttons", "click", "click", "print buttons",
                 "set General Enabled false", "print buttons");
 
-            Assert.Contains("button AutostoreToggle \"AStr:OFF\" at (338, -71.5) size (62, 30) pivot (0, 0.5) shown", output);
+            Assert.Contains("button AutostoreToggle \"AStr:OFF\" at (300, -71.5) size (62, 30) pivot (0, 0.5) shown", output);
             Assert.Contains("Autostore enabled with 2 reference slot(s) - c1", output);
             Assert.Contains("button AutostoreToggle \"AStr:2\"", output);
-            Assert.EndsWith("button AutostoreToggle \"AStr:2\" at (338, -71.5) size (62, 30) pivot (0, 0.5) hidden\n", output);
+            Assert.EndsWith("button AutostoreToggle \"AStr:2\" at (300, -71.5) size (62, 30) pivot (0, 0.5) hidden\n", output);
         }
     }
 }
