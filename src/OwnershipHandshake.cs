@@ -211,14 +211,14 @@ internal static class OwnershipHandshake
         if (_state == State.Idle)
             return;
 
-        // The same at-least-0.5 s rule as Request uses, so the watchdog never fires before the
-        // suppression window ends.
+        // The same at-least-0.5 s rule as Request uses; the suppression window outlasts it by
+        // SwallowGrace, so it stays for an answer that arrives late.
         if (Now - _sentAt <= Mathf.Max(0.5f, Plugin.HandshakeTimeout.Value))
             return;
 
         // Reopening asks again; the chest is not lost, only not handled just now.
         Trace($"timed out in state {_state} after {Now - _sentAt:0.###} s - chest skipped for now");
-        Reset();
+        Reset(keepSwallow: true);
     }
 
     private static void Trace(string message)
@@ -230,11 +230,12 @@ internal static class OwnershipHandshake
     }
 
     /// <summary>Clears the in-flight state. Never touches <see cref="LastRequest"/>: the cooldown
-    /// is a memory of attempts made, not a record of requests in flight.</summary>
-    internal static void Reset()
+    /// is a memory of attempts made, not a record of requests in flight. With
+    /// <paramref name="keepSwallow"/>, the chest's suppression window runs on to its end.</summary>
+    internal static void Reset(bool keepSwallow = false)
     {
         // The default key is not valid, so an idle reset leaves the suppression register as it is.
-        if (_id.IsValid)
+        if (_id.IsValid && !keepSwallow)
             Swallow.Remove(_id);
 
         _state = State.Idle;
