@@ -36,7 +36,7 @@ namespace ValheimAutostore
             var keys = new string[MaxCount];
             for (var i = 0; i < MaxCount; i++)
             {
-                keys[i] = "autostore_ref_" + i;
+                keys[i] = AutostoreState.ZdoRefKeyPrefix + i;
             }
             return keys;
         }
@@ -95,7 +95,7 @@ namespace ValheimAutostore
 
             // A stored value out of range, such as 0 or 12, is clamped to 1 or 8 rather than
             // rejected.
-            return Mathf.Clamp(zdo.GetInt("autostore_slots", LegacyCount), 1, MaxCount);
+            return Mathf.Clamp(zdo.GetInt(AutostoreState.ZdoSlotsKey, LegacyCount), 1, MaxCount);
         }
 
         /// <summary>
@@ -263,7 +263,7 @@ namespace ValheimAutostore
             }
 
             // Chests that are not enrolled keep no memory at all.
-            if (!zdo.GetBool("autostore_enabled", false))
+            if (!zdo.GetBool(AutostoreState.ZdoKey, false))
             {
                 return;
             }
