@@ -5,7 +5,7 @@ namespace ValheimAutostore
 {
     internal static class AutostoreState
     {
-        internal const string ZdoKey = "autostore_enabled";
+        internal const string ZdoEnabledKey = "autostore_enabled";
 
         /// <summary>
         /// The prefix for per-slot reference keys.
@@ -32,7 +32,7 @@ namespace ValheimAutostore
             {
                 return false;
             }
-            return zdo.GetBool(ZdoKey, false);
+            return zdo.GetBool(ZdoEnabledKey, false);
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace ValheimAutostore
                 count++;
             }
 
-            zdo.Set(ZdoKey, enabled);
+            zdo.Set(ZdoEnabledKey, enabled);
             if (enabled)
             {
                 // The slot count is written only when enabled; after turning off, the old count

@@ -226,7 +226,7 @@ namespace ValheimAutostore
 
         /// <summary>
         /// Writes the item names in the reference slots into the chest's ZDO, when
-        /// this client owns an enrolled chest. An emptied slot keeps the name it
+        /// this client owns a chest that is set up. An emptied slot keeps the name it
         /// last held. With <paramref name="clearBeyond"/>, the records of slots past
         /// the current count are cleared.
         /// </summary>
@@ -262,8 +262,8 @@ namespace ValheimAutostore
                 return;
             }
 
-            // Chests that are not enrolled keep no memory at all.
-            if (!zdo.GetBool(AutostoreState.ZdoKey, false))
+            // Chests that are not set up keep no memory at all.
+            if (!zdo.GetBool(AutostoreState.ZdoEnabledKey, false))
             {
                 return;
             }
