@@ -23,7 +23,7 @@ namespace ValheimAutostore
         /// <summary>
         /// Filled by ReferenceSlots.ReadMemory; reused to avoid allocating on every scan.
         /// </summary>
-        private static readonly string[] Memory = new string[8];
+        private static readonly string[] Memory = new string[ReferenceSlots.MaxCount];
         private static readonly List<ItemDrop.ItemData> Candidates = new List<ItemDrop.ItemData>();
         private static readonly Dictionary<string, int> Moved = new Dictionary<string, int>();
 

@@ -12,7 +12,7 @@ internal static class DepositRoutine
     /// <summary>
     /// One scratch array, reused for every chest and every item.
     /// </summary>
-    private static readonly string[] Memory = new string[8];
+    private static readonly string[] Memory = new string[ReferenceSlots.MaxCount];
 
     /// <summary>
     /// Moves up to <paramref name="amount"/> of <paramref name="item"/> into the container, and
