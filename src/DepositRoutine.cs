@@ -55,14 +55,11 @@ internal static class DepositRoutine
 
         // This is the one shared static array, so its contents are only valid until the next
         // ReadMemory; nothing may keep a reference to it across chests.
-        var memory = Memory;
+        ReferenceSlots.ReadMemory(container, Memory);
 
-        ReferenceSlots.ReadMemory(container, memory);
-
-        int x, y;
         // This pre-check spares the revision read and the move loop when the chest is already
         // full; the loop still searches again before each step.
-        if (!FindTargetSlot(chest, item, refCount, memory, out x, out y))
+        if (!FindTargetSlot(chest, item, refCount, Memory, out _, out _))
             return Refuse("no free slot (chest full)");
 
         // A chest that saves moves its ZDO data revision, so an unchanged revision after a
@@ -71,7 +68,7 @@ internal static class DepositRoutine
 
         // The revision is read before the move, so any save the move causes shows up as a changed
         // value below.
-        int moved = DepositIntoInventory(chest, source, item, amount, refCount, memory);
+        int moved = DepositIntoInventory(chest, source, item, amount, refCount, Memory);
 
         // The check only fires when items left the player; a move of 0 never changes either
         // inventory, so an unchanged revision is expected then.
