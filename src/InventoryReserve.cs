@@ -35,7 +35,7 @@ internal static class InventoryReserve
     /// The amount given to "all": it applies to every good without its own entry, and 0 when there
     /// is no "all" entry.
     /// </summary>
-    private static int _all = 0;
+    private static int _all = NoReserve;
 
     /// <summary>What the list above was parsed out of, so it is re-read only when it changes.</summary>
     private static string _source;
@@ -97,7 +97,7 @@ internal static class InventoryReserve
     private static void Parse(string raw)
     {
         ByToken.Clear();
-        _all = 0;
+        _all = NoReserve;
         // The source is recorded before parsing, so a text that only produces warnings is not
         // parsed again and logged every frame.
         _source = raw;
@@ -249,7 +249,7 @@ internal static class InventoryReserve
             return;
 
         Plugin.Log.LogWarning(
-            "KeepInInventory: ignoring " + string.Join(", ", rejected.ToArray()) +
+            "KeepInInventory: ignoring " + string.Join(", ", rejected) +
             ". Expected Item:Amount, with Item a prefab name like Wood, FineWood or Coins " +
             "(or all for every item).");
     }
