@@ -30,11 +30,11 @@ internal static class DesignationInput
             if (IsTypingText())
                 return;
 
-            InventoryGui inv = InventoryGui.m_instance;
-            if (!inv || !inv.IsContainerOpen())
+            InventoryGui gui = InventoryGui.m_instance;
+            if (!gui || !gui.IsContainerOpen())
                 return;
 
-            Container container = inv.m_currentContainer;
+            Container container = gui.m_currentContainer;
             if (!container)
                 return;
 
@@ -59,9 +59,9 @@ internal static class DesignationInput
             Plugin.Log.LogWarning(
                 "Cannot toggle: chest not synced yet, or owned by another player.");
 
-            Player pl = Player.m_localPlayer;
-            if (pl)
-                pl.Message(MessageHud.MessageType.Center,
+            Player player = Player.m_localPlayer;
+            if (player)
+                player.Message(MessageHud.MessageType.Center,
                     "Chest unavailable - try again in a moment", 0);
             return;
         }
