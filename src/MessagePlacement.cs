@@ -4,7 +4,7 @@ using UnityEngine;
 namespace ValheimAutostore;
 
 /// <summary>
-/// Offsets the screen-centre message block by <see cref="Plugin.MessageOffsetY"/> pixels,
+/// Offsets the top-left message text by <see cref="Plugin.MessageOffsetY"/> pixels,
 /// relative to its own resting position.
 /// </summary>
 internal static class MessagePlacement
