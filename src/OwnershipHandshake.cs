@@ -82,11 +82,11 @@ internal static class OwnershipHandshake
         if (!ContainerFinder.TryGetKey(container, out ChestKey id))
             return false;
 
-        if (!Swallow.TryGetValue(id, out float since))
+        if (!Swallow.TryGetValue(id, out float until))
             return false;
 
         // The window has to end even if no answer ever arrives.
-        if (Now >= since)
+        if (Now >= until)
         {
             Swallow.Remove(id);
             return false;
