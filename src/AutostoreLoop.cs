@@ -508,8 +508,7 @@ namespace ValheimAutostore
                 {
                     continue;
                 }
-                bool ignored;
-                if (BudgetFor(chest, bag, item.m_shared.m_name, out ignored) <= 0)
+                if (BudgetFor(chest, bag, item.m_shared.m_name, out _) <= 0)
                 {
                     continue;
                 }

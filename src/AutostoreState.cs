@@ -132,10 +132,9 @@ namespace ValheimAutostore
                 return false;
             }
 
-            long uid;
             // The result is ignored; this client is the owner here, so a uid is always present
             // afterwards.
-            TryStamp(container, out uid);
+            TryStamp(container, out _);
 
             int max = ReferenceSlots.MaxFor(container);
             count = ReferenceSlots.CountFor(container);
